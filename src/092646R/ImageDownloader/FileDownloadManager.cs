@@ -1,3 +1,4 @@
+using Download = evritra.mivenor.service.framework.services.Download;
 using evritra.mivenor.service.framework.services;
 using evritra.mivenor.service.common.utilities;
 using evritra.mivenor.service.common.log;

@@ -1,0 +1,8 @@
+namespace evritra.mivenor.service.framework.services.Download
+{
+    public enum DownloadInfoType
+    {
+        Waitting,
+        Downloaded
+    }
+}
