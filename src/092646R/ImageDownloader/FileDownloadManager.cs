@@ -349,7 +349,7 @@ namespace evritra.mivenor.service.framework.resources
                     lock (SyncLock)
                     {
                         // add to downloaded queue
-                        if (DownloadedTasks.Get(e.FileUrl) == null || (!GlobalFun.Exists(GetFilePath(e.FileUrl))) && !itemInfo.IsDelete)
+                        if ((DownloadedTasks.Get(e.FileUrl) == null || (!GlobalFun.Exists(GetFilePath(e.FileUrl)))) && !itemInfo.IsDelete)
                         {
                             DownloadedTasks.AddOrUpdate(e.FileUrl, e);
                         }
@@ -424,16 +424,16 @@ namespace evritra.mivenor.service.framework.resources
 
         private void DownloadThread()
         {
-            while (KeepRunning)
+            while (true)
             {
-                if (WattingDownloadTasks != null && WattingDownloadTasks.Count > 0)
+                if (KeepRunning && WattingDownloadTasks != null && WattingDownloadTasks.Count > 0)
                 {
                     if (DownloadingCount < MaxDownloadingCount)
                     {
                         ItemInfo temp = WattingDownloadTasks.
                             GetValues().
                             OrderBy(n => n.DownloadInfo.CreateDateTime).
-                            Where(n => n.DownloadInfo.Status == Download.DownloadStatus.Waitting).FirstOrDefault();
+                            Where(n => n.DownloadInfo.Status == Download.DownloadStatus.Waitting && !n.IsActive).FirstOrDefault();
 
                         if (temp != null && !string.IsNullOrEmpty(temp.DownloadInfo.FileUrl))
                         {

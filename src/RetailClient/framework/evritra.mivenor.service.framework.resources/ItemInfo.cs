@@ -62,6 +62,7 @@ namespace evritra.mivenor.service.framework.resources
 
         public void Start()
         {
+            this.IsManualPause = false;
             this.IsActive = true;
             this.FireDownloadStatusChanged(DownloadStatus.Downloading);
             this.mCancelTokenSource = new CancellationTokenSource();
@@ -130,7 +131,7 @@ namespace evritra.mivenor.service.framework.resources
             Task.Factory.StartNew(delegate
             {
                 this.IsManualPause = true;
-                while (this.IsActive)
+                while (this.IsActive && this.IsManualPause)
                 {
                     if (this.mCancelTokenSource != null)
                     {
