@@ -1,10 +1,13 @@
+using evritra.mivenor.service.common.utilities;
 using evritra.mivenor.service.framework.resources;
 using evritra.mivenor.service.framework.services.Download;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
@@ -133,6 +136,159 @@ namespace ImageDownloader.Tests
             Assert.DoesNotContain(waiting.FileUrl, saved);
             Assert.DoesNotContain(downloading.FileUrl, saved);
             Assert.DoesNotContain(downloaded.FileUrl, saved);
+        }
+
+        [Fact]
+        public void AddDownloadsToFileTypeFolderAndReportsCompletion()
+        {
+            mServer.Server.ChunkDelay = 100;
+            Configurations.FileSaveLocalPath["image"] = mLocalFolder;
+            DownloadInfo info = NewInfo(mServer.Serve("add.bin", 320000));
+            info.LocalPath = null;
+            info.FileType = "image";
+            DownloadStatus completed = DownloadStatus.Waitting;
+            info.OnComplete += (sender, status) => completed = status;
+
+            Manager.Add(info);
+
+            WaitFor(info.FileUrl, DownloadStatus.Success);
+            AssertDownloaded("add.bin");
+            Assert.Equal(DownloadStatus.Success, completed);
+            Assert.Equal("0KB/S", info.Speed);
+            Assert.Matches(@"^\d\d:\d\d:\d\d$", info.NeedTakesTime);
+        }
+
+        [Fact]
+        public void PartialTmpIsResumedWithRange()
+        {
+            string url = mServer.Serve("partial.bin", 300000);
+            File.WriteAllBytes(Path.Combine(mLocalFolder, "partial.bin.tmp"), File.ReadAllBytes(Path.Combine(mServer.Folder, "partial.bin")).Take(120000).ToArray());
+
+            Manager.AddAuto(NewInfo(url));
+
+            WaitFor(url, DownloadStatus.Success);
+            AssertDownloaded("partial.bin");
+        }
+
+        [Fact]
+        public void StateIsSavedAndLoaded()
+        {
+            string downloadingPath = Path.Combine(mLocalFolder, "downloading.json");
+            string downloadedPath = Path.Combine(mLocalFolder, "downloaded.json");
+            Manager.Initialize(new DownloadInfoToJson(), downloadingPath, downloadedPath);
+            string done = mServer.Serve("saved.bin", 50000);
+            string failed = mServer.Server.Address + "saved-missing.bin";
+
+            Manager.AddAuto(new List<DownloadInfo> { NewInfo(done), NewInfo(failed) });
+            WaitFor(done, DownloadStatus.Success);
+            WaitFor(failed, DownloadStatus.FailedDueToSomeReason);
+
+            Dictionary<DownloadInfoType, List<DownloadInfo>> loaded = Manager.Load();
+            Assert.Contains(loaded[DownloadInfoType.Downloaded], n => n.FileUrl == done);
+            Assert.Contains(loaded[DownloadInfoType.Waitting], n => n.FileUrl == failed);
+            Assert.Contains("saved.bin", File.ReadAllText(downloadedPath));
+            Assert.Equal(Path.Combine(mLocalFolder, "saved.bin"), Manager.GetFilePath(done));
+            Assert.Null(Manager.GetFilePath(mServer.Server.Address + "unknown.bin"));
+        }
+
+        [Fact]
+        public void Md5IsChecked()
+        {
+            string right = mServer.Serve("md5-right.bin", 50000);
+            string wrong = mServer.Serve("md5-wrong.bin", 50000);
+            DownloadInfo rightInfo = NewInfo(right);
+            DownloadInfo wrongInfo = NewInfo(wrong);
+            using (MD5 md5 = MD5.Create())
+            {
+                rightInfo.MD5 = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(Path.Combine(mServer.Folder, "md5-right.bin")))).Replace("-", "").ToLower();
+            }
+            wrongInfo.MD5 = rightInfo.MD5;
+
+            Manager.AddAuto(new List<DownloadInfo> { rightInfo, wrongInfo });
+
+            WaitFor(right, DownloadStatus.Success);
+            WaitFor(wrong, DownloadStatus.CheckErrorReDownload);
+            AssertDownloaded("md5-right.bin");
+            Assert.Equal("MD5 check failed", wrongInfo.ErrorMessage);
+            Assert.Empty(Directory.GetFiles(mLocalFolder, "md5-wrong.bin*"));
+        }
+
+        [Fact]
+        public void ZipIsUnzippedAndPresentFilesAreNotDownloaded()
+        {
+            string zip = mServer.Server.Address + "pack.zip";
+            WriteZip(Path.Combine(mServer.Folder, "pack.zip"));
+            WriteZip(Path.Combine(mLocalFolder, "present.zip"));
+            File.WriteAllText(Path.Combine(mLocalFolder, "present.txt"), "kept");
+            DownloadInfo zipInfo = NewInfo(zip);
+            DownloadInfo presentZip = NewInfo(mServer.Server.Address + "present.zip");
+            DownloadInfo presentFile = NewInfo(mServer.Server.Address + "present.txt");
+            zipInfo.UnZip = true;
+            presentZip.UnZip = true;
+
+            Manager.AddAuto(new List<DownloadInfo> { zipInfo, presentZip, presentFile });
+
+            WaitFor(zip, DownloadStatus.Success);
+            WaitFor(presentZip.FileUrl, DownloadStatus.Success);
+            WaitFor(presentFile.FileUrl, DownloadStatus.AlreadyExists);
+            Assert.Equal("inside", File.ReadAllText(Path.Combine(mLocalFolder, "pack", "entry.txt")));
+            Assert.Equal("inside", File.ReadAllText(Path.Combine(mLocalFolder, "present", "entry.txt")));
+            Assert.False(File.Exists(Path.Combine(mLocalFolder, "pack.zip")));
+            Assert.False(File.Exists(Path.Combine(mLocalFolder, "present.zip")));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(mLocalFolder, "present.txt")));
+            Assert.Equal(Path.Combine(mLocalFolder, "pack"), Manager.GetFilePath(zip));
+        }
+
+        [Fact]
+        public void FailuresAreReported()
+        {
+            DownloadInfo missing = NewInfo(mServer.Server.Address + "missing.bin");
+            DownloadInfo missingSized = NewInfo(mServer.Server.Address + "missing-sized.bin");
+            DownloadInfo tooBig = NewInfo(mServer.Serve("too-big.bin", 1000));
+            missingSized.FileSize = 1000;
+            tooBig.FileSize = long.MaxValue / 2;
+
+            Manager.AddAuto(new List<DownloadInfo> { missing, missingSized, tooBig });
+
+            WaitFor(missing.FileUrl, DownloadStatus.FailedDueToSomeReason);
+            WaitFor(missingSized.FileUrl, DownloadStatus.DownloadFailedDueToFileNotFound);
+            WaitFor(tooBig.FileUrl, DownloadStatus.NoEnoughDiskSpace);
+            Assert.Equal("Download failed", missingSized.ErrorMessage);
+            Assert.Equal("Not enough space.", tooBig.ErrorMessage);
+        }
+
+        [Fact]
+        public void ExpiredLinkIsRenewed()
+        {
+            Configurations.ResourceServiceUrl = mServer.Server.Address + "renew";
+            string url = mServer.Serve("expired.bin", 50000);
+            DownloadInfo info = NewInfo(url + "?X-Amz-Date=20200101T000000Z&X-Amz-Expires=3600");
+
+            Manager.AddAuto(info);
+
+            WaitFor(url, DownloadStatus.Success);
+            AssertDownloaded("expired.bin");
+            Assert.StartsWith(url + "?X-Amz-Date=", info.DownloadUrl);
+            Assert.DoesNotContain("20200101", info.DownloadUrl);
+        }
+
+        [Fact]
+        public void GetFileSizeAsksTheServer()
+        {
+            long size;
+
+            Assert.True(Manager.GetFileSize(mServer.Serve("size.bin", 12345), out size));
+            Assert.Equal(12345, size);
+            Assert.False(Manager.GetFileSize(mServer.Server.Address + "size-missing.bin", out size));
+        }
+
+        private static void WriteZip(string path)
+        {
+            using (ZipArchive archive = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (StreamWriter writer = new StreamWriter(archive.CreateEntry("entry.txt").Open()))
+            {
+                writer.Write("inside");
+            }
         }
 
         private DownloadInfo NewInfo(string url)
