@@ -129,7 +129,7 @@ namespace ImageDownloader.Tests
             WaitFor(waiting.FileUrl, DownloadStatus.Deleted);
             WaitFor(downloading.FileUrl, DownloadStatus.Deleted);
             WaitFor(downloaded.FileUrl, DownloadStatus.Deleted);
-            Assert.Empty(Directory.GetFiles(mLocalFolder));
+            Assert.Empty(Directory.GetFiles(mLocalFolder).Select(Path.GetFileName));
 
             // a download deleted while running is not saved as downloaded
             var saved = Manager.Load().SelectMany(n => n.Value).Select(n => n.FileUrl).ToList();

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace ImageDownloader.Tests
 {
@@ -15,6 +16,10 @@ namespace ImageDownloader.Tests
 
         public ServerFixture()
         {
+            // each download and each request of the in-process server blocks a pool thread:
+            // give the pool room so Stop's task and the events are not queued behind them
+            ThreadPool.SetMinThreads(32, 32);
+
             Folder = Path.Combine(Path.GetTempPath(), "served-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
 
