@@ -28,6 +28,9 @@ namespace Example
             IFileDownload downloader = FileDownloadManager.Instance;
             downloader.Initialize(new DownloadInfoToJson(), Path.Combine(saveFolder, "Downloading.json"), Path.Combine(saveFolder, "Downloaded.json"));
 
+            // pick up what an earlier run saved
+            downloader.Load();
+
             ConcurrentDictionary<string, DownloadStatus> statuses = new ConcurrentDictionary<string, DownloadStatus>();
             downloader.OnDownloadStatusChanged += (sender, e) =>
             {
