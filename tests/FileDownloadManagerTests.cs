@@ -94,6 +94,9 @@ namespace ImageDownloader.Tests
             WaitFor(first.FileUrl, DownloadStatus.UserManuallyStop);
             WaitFor(second.FileUrl, DownloadStatus.UserManuallyStop);
 
+            // the thread has started already: starting it again does nothing
+            Manager.StartDownloading();
+
             // the download thread goes on after Stop()
             mServer.Server.ChunkDelay = 0;
             Manager.ReStart(first.DownloadUrl);

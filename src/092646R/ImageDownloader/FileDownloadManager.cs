@@ -120,9 +120,8 @@ namespace evritra.mivenor.service.framework.resources
             {
                 mDownloadingThread = new Thread(new ThreadStart(DownloadThread));
                 mDownloadingThread.IsBackground = true;
+                mDownloadingThread.Start();
             }
-
-            mDownloadingThread.Start();
         }
 
         public void Add(Download.DownloadInfo resource)
