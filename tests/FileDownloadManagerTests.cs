@@ -273,6 +273,13 @@ namespace ImageDownloader.Tests
             AssertDownloaded("expired.bin");
             Assert.StartsWith(url + "?X-Amz-Date=", info.DownloadUrl);
             Assert.DoesNotContain("20200101", info.DownloadUrl);
+
+            // a renewal that fails ends the download, reported
+            Configurations.ResourceServiceUrl = mServer.Server.Address + "no-service";
+            DownloadInfo unrenewed = NewInfo(mServer.Serve("unrenewed.bin", 1000) + "?X-Amz-Date=20200101T000000Z&X-Amz-Expires=3600");
+            Manager.AddAuto(unrenewed);
+            WaitFor(unrenewed.FileUrl, DownloadStatus.DownloadExcepted);
+            Assert.Equal("Download failed", unrenewed.ErrorMessage);
         }
 
         [Fact]

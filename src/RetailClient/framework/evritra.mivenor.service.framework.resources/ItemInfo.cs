@@ -117,13 +117,15 @@ namespace evritra.mivenor.service.framework.resources
                 catch (Exception ex)
                 {
                     LogHelper.LogInstance.Error(string.Format("Download file occur an exception: {0}", this.DownloadInfo.DownloadUrl), ex);
+                    this.SetErrorMessage(DownloadStatus.DownloadExcepted);
+                    this.FireDownloadStatusChanged(DownloadStatus.DownloadExcepted);
                 }
                 finally
                 {
                     this.IsActive = false;
                     SysSleepManagement.RestoreSleep();
                 }
-            }, this.mCancelTokenSource.Token);
+            });
         }
 
         public void Stop()
