@@ -34,6 +34,8 @@ namespace ImageDownloader.Tests
         {
             mServer = server;
             mServer.Server.ChunkDelay = 0;
+            mServer.Server.FailRequests = 0;
+            mServer.Server.IgnoreRange = false;
             mLocalFolder = Path.Combine(mServer.Folder, "local-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(mLocalFolder);
             Manager.OnRemoteDownloadStatusChanged += Record;
@@ -171,6 +173,22 @@ namespace ImageDownloader.Tests
 
             WaitFor(url, DownloadStatus.Success);
             AssertDownloaded("partial.bin");
+
+            // a server that ignores the range sends the whole file: the .tmp starts over
+            mServer.Server.IgnoreRange = true;
+            string whole = mServer.Serve("whole.bin", 300000);
+            File.WriteAllBytes(Path.Combine(mLocalFolder, "whole.bin.tmp"), File.ReadAllBytes(Path.Combine(mServer.Folder, "whole.bin")).Take(120000).ToArray());
+            Manager.AddAuto(NewInfo(whole));
+            WaitFor(whole, DownloadStatus.Success);
+            AssertDownloaded("whole.bin");
+
+            // a failed try is retried, and the retry that completes the file counts
+            mServer.Server.FailRequests = 1;
+            DownloadInfo retried = NewInfo(mServer.Serve("retried.bin", 50000));
+            retried.FileSize = 50000;
+            Manager.AddAuto(retried);
+            WaitFor(retried.FileUrl, DownloadStatus.Success);
+            AssertDownloaded("retried.bin");
         }
 
         [Fact]

@@ -48,12 +48,20 @@ namespace evritra.mivenor.service.framework.resources
                 // seek file
                 request.AddRange(info.DownloadInfo.LocalFileSize);
 
-                using (FileStream fs = new FileStream(info.TempFileFullPath, FileMode.Append, FileAccess.Write, FileShare.None, MAX_BUFFER_LEN, true))
+                using (FileStream fs = new FileStream(info.TempFileFullPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, MAX_BUFFER_LEN, true))
                 {
                     try
                     {
                         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         {
+                            // the server ignored the range and sends the whole file: start the file over
+                            if (response.StatusCode != HttpStatusCode.PartialContent)
+                            {
+                                fs.SetLength(0);
+                                info.DownloadInfo.LocalFileSize = 0;
+                            }
+                            fs.Seek(0, SeekOrigin.End);
+
                             using (Stream readStream = response.GetResponseStream())
                             {
                                 readStream.ReadTimeout = 240000;
@@ -141,6 +149,8 @@ namespace evritra.mivenor.service.framework.resources
 
                     if (info.DownloadInfo.LocalFileSize == info.DownloadInfo.FileSize)
                     {
+                        // this try completed the file: an earlier try's failure no longer counts
+                        status = Download.DownloadStatus.Downloading;
                         break;
                     }
                 }
