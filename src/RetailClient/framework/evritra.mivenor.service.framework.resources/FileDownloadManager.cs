@@ -295,8 +295,7 @@ namespace evritra.mivenor.service.framework.resources
                         // clear temp file
                         TryRemoveDownloadingFile(waittingInfo.TempFileFullPath);
 
-                        ItemInfo temp = waittingInfo;
-                        temp.DownloadInfo.Status = Download.DownloadStatus.Deleted;
+                        waittingInfo.DownloadInfo.Status = Download.DownloadStatus.Deleted;
 
                         WattingDownloadTasks.Remove(url);
                         DownloadInfos.Remove(url);
@@ -305,7 +304,7 @@ namespace evritra.mivenor.service.framework.resources
 
                         SaveMode.Save(SaveMode.DownloadingPath, downloadingInfos);
 
-                        FireTaskDownloadStatusChanged(temp, temp.DownloadInfo);
+                        FireTaskDownloadStatusChanged(waittingInfo, waittingInfo.DownloadInfo);
                     }
                     else if (downloadingInfo != null)
                     {
@@ -317,12 +316,11 @@ namespace evritra.mivenor.service.framework.resources
                 // delete file
                 if (downloadedInfo != null)
                 {
-                    Download.DownloadInfo temp = downloadedInfo;
-                    TryRemoveDownloadedFile(temp);
+                    TryRemoveDownloadedFile(downloadedInfo);
 
                     DownloadedTasks.Remove(url);
-                    temp.Status = Download.DownloadStatus.Deleted;
-                    FireTaskDownloadStatusChanged(new ItemInfo(temp), temp);
+                    downloadedInfo.Status = Download.DownloadStatus.Deleted;
+                    FireTaskDownloadStatusChanged(new ItemInfo(downloadedInfo), downloadedInfo);
                 }
             }
         }

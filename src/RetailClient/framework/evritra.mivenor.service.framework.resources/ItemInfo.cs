@@ -75,10 +75,7 @@ namespace evritra.mivenor.service.framework.resources
                     bool needUnzip;
                     if (this.Exists(out needUnzip))
                     {
-                        LogHelper.LogInstance.Debug("File {0} already exists", new object[]
-                        {
-                            this.DownloadInfo.FileName
-                        });
+                        LogHelper.LogInstance.Debug("File {0} already exists", this.DownloadInfo.FileName);
                         downloadStatus = DownloadStatus.AlreadyExists;
                         if (needUnzip)
                         {
@@ -87,10 +84,7 @@ namespace evritra.mivenor.service.framework.resources
                     }
                     else
                     {
-                        LogHelper.LogInstance.Debug("File {0} download start", new object[]
-                        {
-                            this.DownloadInfo.DownloadUrl
-                        });
+                        LogHelper.LogInstance.Debug("File {0} download start", this.DownloadInfo.DownloadUrl);
                         if (!this.ValidateDownloadUrl(this.ProcessUrl))
                         {
                             this.DownloadInfo.DownloadUrl = ItemInfo._service.UpdateResourceDownloadUrl(this.DownloadInfo.OriginalFileName);
@@ -106,11 +100,7 @@ namespace evritra.mivenor.service.framework.resources
                             }
                         }
                     }
-                    LogHelper.LogInstance.Debug("File {0} download finished, status: {1}", new object[]
-                    {
-                        this.DownloadInfo.DownloadUrl,
-                        downloadStatus
-                    });
+                    LogHelper.LogInstance.Debug("File {0} download finished, status: {1}", this.DownloadInfo.DownloadUrl, downloadStatus);
                     this.SetErrorMessage(downloadStatus);
                     this.FireDownloadStatusChanged(downloadStatus);
                 }
@@ -177,12 +167,11 @@ namespace evritra.mivenor.service.framework.resources
                 if (match.Success)
                 {
                     DateTime signedTime = DateTime.Parse(Regex.Replace(match.Groups["value"].Value, "(.{4})()(.{2})()(.{2})(.)(.{2})()(.{2})()(.+)", "$1-$3-$5$6$7:$9:$11")).ToUniversalTime();
-                    DateTime expiryTime = signedTime.AddSeconds((double)expiresSeconds);
+                    DateTime expiryTime = signedTime.AddSeconds(expiresSeconds);
                     LogHelper.LogInstance.Debug(string.Format("download link expries utc time: {0}, current utc time: {1}", expiryTime.ToString(), DateTime.UtcNow.ToString()));
                     return DateTime.UtcNow < expiryTime;
                 }
-                DateTime utcNow = DateTime.UtcNow;
-                return utcNow < new DateTime(1970, 1, 1).AddSeconds((double)expiresSeconds);
+                return DateTime.UtcNow < new DateTime(1970, 1, 1).AddSeconds(expiresSeconds);
             }
             return true;
         }
