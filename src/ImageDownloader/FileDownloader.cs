@@ -196,10 +196,10 @@ namespace evritra.mivenor.service.framework.resources
             // set filesize & check serverfile exist
             if (task.DownloadInfo.FileSize <= 0L)
             {
-                var megabytes = 0L;
-                if (GlobalFun.GetFileSize(task.ProcessUrl, out megabytes))
+                var fileSize = 0L;
+                if (GlobalFun.GetFileSize(task.ProcessUrl, out fileSize))
                 {
-                    task.DownloadInfo.FileSize = megabytes;
+                    task.DownloadInfo.FileSize = fileSize;
                 }
                 else
                 {

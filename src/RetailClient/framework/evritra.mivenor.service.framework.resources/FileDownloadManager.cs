@@ -394,20 +394,20 @@ namespace evritra.mivenor.service.framework.resources
 
         private void DownloadStatusChanged(ref Download.DownloadInfo e)
         {
-            var temp1 = OnDownloadStatusChanged;
-            if (temp1 != null)
+            var statusChanged = OnDownloadStatusChanged;
+            if (statusChanged != null)
             {
-                foreach (var del in temp1.GetInvocationList())
+                foreach (var del in statusChanged.GetInvocationList())
                 {
                     ((EventHandler<Download.DownloadInfo>)del).BeginInvoke(null, e, null, null);
                     Thread.Sleep(100);
                 }
             }
 
-            var temp2 = OnRemoteDownloadStatusChanged;
-            if (temp2 != null)
+            var remoteStatusChanged = OnRemoteDownloadStatusChanged;
+            if (remoteStatusChanged != null)
             {
-                foreach (var del in temp2.GetInvocationList())
+                foreach (var del in remoteStatusChanged.GetInvocationList())
                 {
                     ((EventHandler<Download.RemoteDownloadStatusEventArgs>)del).BeginInvoke(
                         null,
