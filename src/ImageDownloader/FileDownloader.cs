@@ -71,7 +71,7 @@ namespace evritra.mivenor.service.framework.resources
                                 int bytessize;
                                 int totalLength = 0;
 
-                                int currentBufferCapacity = (buffers[currentBufferIndex]).Length;
+                                int currentBufferCapacity = buffers[currentBufferIndex].Length;
 
                                 Timer speedTimer = new Timer(SpeedTimer, info, 0, 1000);
 
@@ -309,7 +309,7 @@ namespace evritra.mivenor.service.framework.resources
                 string strTip = GlobalFun.ConvertLong2String(curSpeed, "F1");
 
                 // set downloading speed
-                info.DownloadInfo.Speed = (strTip) + "/S";
+                info.DownloadInfo.Speed = strTip + "/S";
 
                 if (curSpeed > 0)
                 {
@@ -317,7 +317,7 @@ namespace evritra.mivenor.service.framework.resources
 
                     if (left >= int.MaxValue)
                     {
-                        info.DownloadInfo.NeedTakesTime = ("--mins lefts");
+                        info.DownloadInfo.NeedTakesTime = "--mins lefts";
                     }
                     else
                     {
@@ -326,12 +326,12 @@ namespace evritra.mivenor.service.framework.resources
                         if (ts.Days > 0)
                         {
                             // day format
-                            info.DownloadInfo.NeedTakesTime = (ts.ToString(@"d\.hh\:mm\:ss"));
+                            info.DownloadInfo.NeedTakesTime = ts.ToString(@"d\.hh\:mm\:ss");
                         }
                         else
                         {
                             // simple format
-                            info.DownloadInfo.NeedTakesTime = (ts.ToString(@"hh\:mm\:ss"));
+                            info.DownloadInfo.NeedTakesTime = ts.ToString(@"hh\:mm\:ss");
                         }
                     }
                 }
